@@ -43,6 +43,11 @@ namespace RtmFitter
         public static int Timeout { get; set; }
         public static int ReintentosPorTimeout { get; set; }
 
+        /// <summary>
+        /// The folder Sondas.xml was loaded from; the saved settings files are kept beside it.
+        /// </summary>
+        static string Folder;
+
 
         static AppGlobal()
         {
@@ -54,13 +59,13 @@ namespace RtmFitter
             // AppGlobal raises TypeInitializationException.
             try
             {
-                string folder = ApplicationDeployment.CurrentDeployment.DataDirectory;
-                AppGlobal.LoadSondas(folder + @"\Sondas.xml");
+                Folder = DeploymentDataDirectory();
+                AppGlobal.LoadSondas(Folder + @"\Sondas.xml");
             }
             catch 
             {
-                string folder = Path.GetDirectoryName(assemblyPath);
-                AppGlobal.LoadSondas(folder + @"\Sondas.xml");
+                Folder = Path.GetDirectoryName(assemblyPath);
+                AppGlobal.LoadSondas(Folder + @"\Sondas.xml");
             }
             
 
@@ -82,6 +87,15 @@ namespace RtmFitter
             Config.SetGroupIndex(1, 1);
             Config.SetGroupIndex(2, 1);
 
+        }
+
+        /// <summary>
+        /// Kept apart from the static constructor: a runtime without ApplicationDeployment then
+        /// fails only this call, inside the constructor's try, and the fallback runs.
+        /// </summary>
+        static string DeploymentDataDirectory()
+        {
+            return ApplicationDeployment.CurrentDeployment.DataDirectory;
         }
 
         /// <summary>
@@ -266,6 +280,73 @@ namespace RtmFitter
 
 
 
+        public static void ReadConfORelease()
+        {
+            OldConfig.GeneralConfig = ReadXml("ConfORelease.xml", OldConfig.GeneralConfig);
+        }
+
+        public static void ReadConfInitialValues()
+        {
+            Config.GeneralConfig = ReadXml("ConfInitialValues.xml", Config.GeneralConfig);
+        }
+
+        public static void ReadTestConfig()
+        {
+            Config.Channels = ReadXml("TestConfig.xml", Config.Channels);
+        }
+
+        public static void WriteConfORelease()
+        {
+            WriteXml("ConfORelease.xml", OldConfig.GeneralConfig);
+        }
+
+        public static void WriteConfInitialValues()
+        {
+            WriteXml("ConfInitialValues.xml", Config.GeneralConfig);
+        }
+
+        public static void WriteTestConfig()
+        {
+            WriteXml("TestConfig.xml", Config.Channels);
+        }
+
+        public static void WriteConfigWindow()
+        {
+            ConfigWindow cw = new ConfigWindow();
+            cw.TabIndex = Config.TabIndex;
+            for (byte tab = 0; tab < 5; tab++)
+            {
+                cw.GroupIndex[tab] = Config.GetGroupIndex(tab);
+                cw.ChannelIndex[tab] = Config.GetChannelIndex(tab);
+            }
+            WriteXml("ConfigWindow.xml", cw);
+        }
+
+        /// <summary>
+        /// A missing file returns the value given, so the defaults stay.
+        /// </summary>
+        static T ReadXml<T>(string fileName, T value)
+        {
+            string path = Path.Combine(Folder, fileName);
+            if (!File.Exists(path))
+                return value;
+
+            XmlSerializer xmls = new XmlSerializer(typeof(T));
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+            {
+                return (T)xmls.Deserialize(fs);
+            }
+        }
+
+        static void WriteXml(string fileName, object value)
+        {
+            XmlSerializer xmls = new XmlSerializer(value.GetType());
+            using (FileStream fs = new FileStream(Path.Combine(Folder, fileName), FileMode.Create))
+            {
+                xmls.Serialize(fs, value);
+            }
+        }
+
         public static void LoadSondas(string fileName)
         {
             XmlSerializer xmls;
@@ -312,5 +393,15 @@ namespace RtmFitter
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// The window state kept in AppGlobal.Config, as written to ConfigWindow.xml.
+    /// </summary>
+    public class ConfigWindow
+    {
+        public int TabIndex { get; set; }
+        public int[] GroupIndex { get; set; } = new int[5];
+        public int[] ChannelIndex { get; set; } = new int[5];
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Input;
-using RtmFitter.GUI.Controllers;
+using GUI.Controllers;
 using RtmFitter.CalnoFen;
 using RtmFitter.Tools;
 using System.Collections.ObjectModel;

@@ -6,7 +6,7 @@ using System.Threading;
 
 using System.Collections.ObjectModel;
 using System.Windows.Media;
-using RtmFitter.GUI.Controllers;
+using GUI.Controllers;
 using RtmFitter.CalnoFen;
 
 namespace RtmFitter

@@ -1,7 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using RtmFitter.GUI.Controllers;
-using RtmFitter.Properties;
+using System.Windows.Input;
+using System.Xml.Serialization;
+using GUI.Controllers;
 
 
 namespace RtmFitter
@@ -23,14 +24,27 @@ namespace RtmFitter
             AppGlobal.ReadConfInitialValues();
             AppGlobal.ReadTestConfig();
 
-            // The serial setup is written from a new default instance here, not from a loaded one.
-            AppGlobal.WriteAppSerialPortSetup(new SerialCommunication());
+            // The saved serial setup (or its defaults) is read into a new instance and written back.
+            SerialCommunication sc = new SerialCommunication();
+            AppGlobal.ReadAppSerialPortSetup(sc);
+            AppGlobal.WriteAppSerialPortSetup(sc);
             AppGlobal.WriteConfORelease();
             AppGlobal.WriteConfInitialValues();
             AppGlobal.WriteConfigWindow();
             AppGlobal.WriteTestConfig();
 
             ((MainContext)this.DataContext).LeerGlobalConfig();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            
+                // LeerGlobalConfig runs on the UI thread and blocks it, so a wait cursor is shown
+                // for the duration and the previous cursor is put back.
+                System.Windows.Input.Cursor cr = this.Cursor;
+                this.Cursor = System.Windows.Input.Cursors.Wait;
+                ((MainContext)this.DataContext).LeerGlobalConfig();
+                this.Cursor = cr;
         }
     }
 }

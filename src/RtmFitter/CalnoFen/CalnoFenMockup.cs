@@ -579,6 +579,8 @@ namespace RtmFitter.CalnoFen
 
 	public static class CalnoFenErrorCodes
 	{
+		public const int RTMERR_NONE = 0;
+
 		public static string GetErrorMsg(int code)
 		{
 			switch (code)

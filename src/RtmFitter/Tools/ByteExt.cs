@@ -3,13 +3,13 @@ using System.Text;
 
 namespace RtmFitter.Tools
 {
-    public class ByteExt
+    public static class ByteExt
     {
         /// <summary>
         /// Formats bytes as a list; data {1,2,3} with offset 0 and len 3 gives "[1,2,3]". A null
         /// array gives the text "null".
         /// </summary>
-        public static string ByteArrayToString(byte[] data, int offset, int len)
+        public static string ByteArrayToString(this byte[] data, int offset, int len)
         {
             if (data == null)
                 return "null";
