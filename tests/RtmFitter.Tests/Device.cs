@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Ports;
+using System.Threading;
+using GUI.Controllers;
+using RtmFitter.CalnoFen;
+
+namespace RtmFitter.Tests
+{
+    /// <summary>
+    /// Opens the protocol on a line as MainContext.LeerGlobalConfig does: the saved setup names
+    /// the line, AppGlobal reads it into a new SerialCommunication, and the protocol takes
+    /// AppGlobal's timeout and retries. test.sh starts the device stand-in on /dev/ttyUSB_RTM.
+    /// </summary>
+    sealed class Device : IDisposable
+    {
+        public const string Line = "/dev/ttyUSB_RTM";
+        public SerialCommunication sc;
+        public CalnoFenProtocol protocol;
+        Process silentLine;
+
+        public Device(string line = Line)
+        {
+            SerialCommunication saved = new SerialCommunication();
+            saved.sp = new SerialPort(line);
+            AppGlobal.Timeout = 25;
+            AppGlobal.ReintentosPorTimeout = 20;
+            AppGlobal.WriteAppSerialPortSetup(saved);
+            Settings.Refresh();
+
+            sc = new SerialCommunication();
+            AppGlobal.ReadAppSerialPortSetup(sc);
+            sc.open();
+            protocol = new CalnoFenProtocol(sc, AppGlobal.Timeout, AppGlobal.ReintentosPorTimeout);
+        }
+
+        /// <summary>
+        /// A line of its own with nothing answering on it; its far end is returned open, so a
+        /// test can write what the device would.
+        /// </summary>
+        public static Device Silent(out SerialPort farEnd)
+        {
+            File.Delete("/tmp/rtm-silent");
+            File.Delete("/tmp/rtm-silent-far");
+            Process socat = Process.Start("socat", "pty,raw,echo=0,link=/tmp/rtm-silent pty,raw,echo=0,link=/tmp/rtm-silent-far");
+            while (!File.Exists("/tmp/rtm-silent") || !File.Exists("/tmp/rtm-silent-far"))
+                Thread.Sleep(50);
+            farEnd = new SerialPort("/tmp/rtm-silent-far");
+            farEnd.Open();
+            Device d = new Device("/tmp/rtm-silent");
+            d.silentLine = socat;
+            return d;
+        }
+
+        public void Dispose()
+        {
+            sc.close();
+            if (silentLine != null)
+            {
+                silentLine.Kill();
+                silentLine.WaitForExit();
+            }
+        }
+    }
+}
