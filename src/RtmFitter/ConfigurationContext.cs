@@ -365,6 +365,36 @@ namespace RtmFitter
         private void Execute_WriteCommand(object parameter)
         {
             MsgError = "";
+
+            AppGlobal.sc = new SerialCommunication();
+
+            try
+            {
+                AppGlobal.ReadAppSerialPortSetup(AppGlobal.sc);
+                AppGlobal.sc.open();
+
+                AppGlobal.protocol = new CalnoFenProtocol(AppGlobal.sc, AppGlobal.Timeout, AppGlobal.ReintentosPorTimeout);
+
+                // The manufacturer bit as Execute_ReadCommand maps it: 1 shows the second name.
+                byte manufacturer = (byte)(this.Manufacturer == "Vellelia" ? 1 : 0);
+
+                int myResult = AppGlobal.protocol.WriteConfig(this.SerialNumber, manufacturer, new List<CJProperty>(CJPropertyList));
+                // Marking the serial number as written turns it back to black.
+                if (myResult == 0)
+                    this.SerialNumber = this.OldSerialNumber = this.SerialNumber;
+                else
+                    MsgError = CalnoFenErrorCodes.GetErrorMsg(myResult);
+            }
+            catch (Exception ex)
+            {
+                MsgError = ex.Message;
+            }
+
+            if (AppGlobal.sc != null)
+            {
+                AppGlobal.sc.close();
+                AppGlobal.sc = null;
+            }
         }
     }
 }
