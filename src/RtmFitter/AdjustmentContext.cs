@@ -91,7 +91,7 @@ namespace RtmFitter
                     _MsgError = value;
                     if (String.IsNullOrWhiteSpace(_MsgError)) window.MsgErrorTextBox.Background = window.Background;
                     else window.MsgErrorTextBox.Background = Brushes.LightYellow;
-                    RaisePropertyChangedEvent(MethodBase.GetCurrentMethod().Name.Substring(4));
+                    RaisePropertyChangedEvent(nameof(MsgError));
                 })); } }
 
 
@@ -2334,6 +2334,8 @@ namespace RtmFitter
                 ThreadAction = new Action(() =>
                 {
                     //Cal
+                    try
+                    {
                         decimal m = 1;
                         decimal b = 0;
                         float alpha2;
@@ -2360,7 +2362,7 @@ namespace RtmFitter
 
 
                             // These are the same limits as the mV write. The throw skips the write
-                            // and is reported through the inner lambda's caller.
+                            // and the inner catch turns it into MsgError.
                             if (R400Alfa < (decimal)0.95)
                             {
                                 throw new Exception("Alpha value lower than 0.95");
@@ -2418,6 +2420,12 @@ namespace RtmFitter
                             MsgError = CalnoFenErrorCodes.GetErrorMsg(error);
                             ThreadAction = null;
                         }
+                    }
+                    catch (Exception err)
+                    {
+                        ThreadAction = null;
+                        MsgError = err.Message;
+                    }
                 });
             }
             catch (Exception err)
@@ -2586,6 +2594,8 @@ namespace RtmFitter
                 ThreadAction = new Action(() =>
                 {
                     //Cal
+                    try
+                    {
                         decimal m = 1;
                         decimal b = 0;
 
@@ -2668,6 +2678,11 @@ namespace RtmFitter
                             }
                             ThreadAction = null;
                         }
+                    }
+                    catch (Exception err)
+                    {
+                        MsgError = err.Message;
+                    }
                     ThreadAction = null;
                 });
             }

@@ -65,9 +65,13 @@ namespace RtmFitter
             context.Actions.Clear();
         }
 
+        /// <summary>
+        /// Adds on the main window's dispatcher, because the adjustment writes call it from their
+        /// read thread.
+        /// </summary>
         public static void AddAction(string msg)
         {
-            context.Actions.Add(msg);
+            context.window.Dispatcher.Invoke(new Action(() => context.Actions.Add(msg)));
         }
 
         /// <summary>

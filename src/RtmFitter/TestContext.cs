@@ -151,8 +151,6 @@ namespace RtmFitter
                 RaisePropertyChangedEvent(nameof(Temperature));
                 RaisePropertyChangedEvent(nameof(Units_Index));
                 RaisePropertyChangedEvent(nameof(IsR400));
-                // These two names are raised as strings. A property with either name is not in
-                // this class.
                 RaisePropertyChangedEvent("IsR4K");
                 RaisePropertyChangedEvent(nameof(Is1mA));
                 RaisePropertyChangedEvent("Is141mA");
@@ -405,6 +403,21 @@ namespace RtmFitter
             }
         }
 
+        public bool IsR4K
+        {
+            get
+            {
+                if (ChannelIndex == -1) return false;
+                else return AppGlobal.Config.GetResistence_Config((byte)ChannelIndex);
+            }
+            set
+            {
+                if (ChannelIndex == -1) return;
+                AppGlobal.Config.SetResistence_Config((byte)ChannelIndex, value);
+                RaisePropertyChangedEvent(nameof(IsR4K));
+            }
+        }
+
         public bool Is1mA
         {
             get
@@ -417,6 +430,21 @@ namespace RtmFitter
                 if (ChannelIndex == -1) return;
                 AppGlobal.Config.SetIntensity_Config((byte)ChannelIndex, !value);
                 RaisePropertyChangedEvent(nameof(Is1mA));
+            }
+        }
+
+        public bool Is141mA
+        {
+            get
+            {
+                if (ChannelIndex == -1) return false;
+                else return AppGlobal.Config.GetIntensity_Config((byte)ChannelIndex);
+            }
+            set
+            {
+                if (ChannelIndex == -1) return;
+                AppGlobal.Config.SetIntensity_Config((byte)ChannelIndex, value);
+                RaisePropertyChangedEvent(nameof(Is141mA));
             }
         }
 
@@ -785,7 +813,7 @@ namespace RtmFitter
                                 // Strips the echoed "Internal Temperature" label and swaps the
                                 // device's degree character for '°'.
                                 if (temp != null && temp.StartsWith(tref)) temp = temp.Substring(tref.Length).Trim();
-                                temp = temp.Replace('Ş', '°');
+                                temp = temp.Replace('?', '°');
                                 // Skipped while the window is closing, so no Invoke is made to a
                                 // window that is shutting down.
                                 if (!window.IsClosing) window.Dispatcher.Invoke((Action)(() =>
@@ -904,7 +932,7 @@ namespace RtmFitter
                                                 var ch = Channels[indCanal];
                                                 ch.Color = ReadColors[ColorIndex];
                                                 ch.Reading = swi[1];
-                                                ch.Units = (swi[2] ?? "").Replace('Ş', '°');
+                                                ch.Units = (swi[2] ?? "").Replace('?', '°');
                                                 ch.Info = swi[4];
                                                 OnReaded(new ReadEventArgs(ch, indCanal));
                                             }

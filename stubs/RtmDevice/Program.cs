@@ -15,7 +15,7 @@ namespace RtmDevice
         static readonly Encoding latin1 = Encoding.GetEncoding("ISO-8859-1");
         static byte[] general = { 0, 3, 0, 0, 0, 0 };         // flags, decimals, CJ manual
         static byte[] adjustment = new byte[256];             // 'A'/'a' memory
-        static byte[][] special = new byte[50][];             // S01..S50, 57 bytes each
+        static byte[][] special = new byte[51][];             // codes 205..255 (S01..S50 = 206..255), 57 bytes each
         static decimal[] inputs = new decimal[18];
         static int channel = 1;                               // last configured channel
         static byte sensor, config;
@@ -29,7 +29,7 @@ namespace RtmDevice
                 string[] kv = args[i].Split('=');
                 inputs[int.Parse(kv[0]) - 1] = decimal.Parse(kv[1], CultureInfo.InvariantCulture);
             }
-            for (int i = 0; i < 50; i++) special[i] = new byte[57];
+            for (int i = 0; i < 51; i++) special[i] = new byte[57];
             // Alpha 1 and beta 0 for R400 (0x18), R4K (0x20) and mV (0x28): B first, then A.
             foreach (int offset in new[] { 0x18, 0x20, 0x28 })
                 Array.Copy(BitConverter.GetBytes(1f), 0, adjustment, offset + 4, 4);
@@ -97,7 +97,7 @@ namespace RtmDevice
                     break;
                 case 'S':
                 case 's':
-                    if (b2 < 205 || b2 >= 255)
+                    if (b2 < 205)
                         Reply(cmd, 16, new byte[0]);
                     else if (cmd == 'S')
                         Reply(cmd, 0, Slice(special[b2 - 205], b3, b4));
