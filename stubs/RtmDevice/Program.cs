@@ -29,7 +29,7 @@ namespace RtmDevice
                 string[] kv = args[i].Split('=');
                 inputs[int.Parse(kv[0]) - 1] = decimal.Parse(kv[1], CultureInfo.InvariantCulture);
             }
-            for (int i = 0; i < 51; i++) special[i] = new byte[57];
+            for (int i = 0; i < special.Length; i++) special[i] = new byte[57];
             // Alpha 1 and beta 0 for R400 (0x18), R4K (0x20) and mV (0x28): B first, then A.
             foreach (int offset in new[] { 0x18, 0x20, 0x28 })
                 Array.Copy(BitConverter.GetBytes(1f), 0, adjustment, offset + 4, 4);
