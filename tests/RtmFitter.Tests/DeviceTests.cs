@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using RtmFitter.CalnoFen;
 using Xunit;
 
@@ -42,6 +43,22 @@ namespace RtmFitter.Tests
                 byte[] resp;
                 Assert.Equal(31, d.protocol.SendCmd(RTMMetricsBlocks.LeerCanalBlock(0), out resp, 10));
                 Assert.Equal(0, resp[4]);
+            }
+        }
+
+        [Fact]
+        public void ReadCommMC5_WaitsForTheWholeBlock()
+        {
+            SerialPort far;
+            using (Device d = Device.Silent(out far))
+            using (far)
+            {
+                far.Write("*G");
+                new Thread(() => { Thread.Sleep(400); far.Write(new byte[] { 0, 0, 6 }, 0, 3); }).Start();
+                Thread.Sleep(100);
+                byte[] buff = new byte[5];
+                Assert.True(d.sc.readCommMC5(ref buff, 0, 5));
+                Assert.Equal(new byte[] { (byte)'*', (byte)'G', 0, 0, 6 }, buff);
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GUI.Controllers;
 using Xunit;
@@ -96,6 +97,54 @@ namespace RtmFitter.Tests
                 });
             Assert.Equal("SP:/dev/ttyUSB_RTM:19200:7:Two:Even", saved.getConfiguration());
             Assert.Equal(40, timeout);
+        }
+
+        [Fact]
+        public void PCPort_RefusedChoicesKeepTheDialog_OkWithoutAPortMakesOne_AndTheDialogIsReused()
+        {
+            SerialCommunication sc = new SerialCommunication();
+            Assert.False(sc.open());
+            int timeout = 25, retries = 20;
+            Action<Form[]> closeMessage = forms =>
+            {
+                Assert.Equal(2, forms.Length);
+                forms.Single(f => f.Name != "GUISerialCommunicationConfigurator").Close();
+            };
+            Answer(() => sc.configureComm(ref timeout, ref retries),
+                dialog =>
+                {
+                    Get<ComboBox>(dialog[0], "cmbComPort").SelectedItem = Device.Line;
+                    Get<DomainUpDown>(dialog[0], "dmStopBits").SelectedIndex = 0;
+                    Click(dialog[0], "btnAccept");
+                },
+                closeMessage,
+                dialog =>
+                {
+                    Get<DomainUpDown>(dialog[0], "dmStopBits").SelectedIndex = 1;
+                    Get<ComboBox>(dialog[0], "cmbBaudRate").SelectedIndex = -1;
+                    Get<ComboBox>(dialog[0], "cmbBaudRate").Text = "";
+                    Click(dialog[0], "btnAccept");
+                },
+                closeMessage,
+                dialog =>
+                {
+                    Get<ComboBox>(dialog[0], "cmbBaudRate").Text = "4800";
+                    Get<TextBox>(dialog[0], "textBox1").Text = "30";
+                    Click(dialog[0], "btnAccept");
+                });
+            Assert.Equal("SP:/dev/ttyUSB_RTM:4800:8:One:None", sc.getConfiguration());
+            Assert.Equal(new[] { 30, 20 }, new[] { timeout, retries });
+
+            SerialCommunication other = new SerialCommunication();
+            Answer(other.configureComm, dialog => dialog[0].BeginInvoke(new Action(() =>
+                typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Get<Label>(dialog[0], "label3"), new object[] { EventArgs.Empty }))));
+            Assert.Equal("", other.getConfiguration());
+            Answer(other.configureComm, dialog =>
+            {
+                Get<ComboBox>(dialog[0], "cmbComPort").SelectedItem = Device.Line;
+                Click(dialog[0], "btnAccept");
+            });
+            Assert.Equal("SP:/dev/ttyUSB_RTM:9600:8:One:None", other.getConfiguration());
         }
     }
 }

@@ -112,11 +112,12 @@ namespace GUI.Communications
 
         private void label3_Click(object sender, EventArgs e)
         {
-            this.Dispose();
+            btnCancel_Click(sender, e);
         }
 
         /// <summary>
-        /// With no port selected, the dialog stays open and nothing on Sp is changed.
+        /// With no port selected, the dialog stays open and nothing on Sp is changed. With 0 stop
+        /// bits or no baud rate it stays open too.
         /// </summary>
         private void btnAccept_Click(object sender, EventArgs e)
         {
@@ -128,8 +129,9 @@ namespace GUI.Communications
             switch (dmStopBits.SelectedIndex)
             {
                 case 0:
-                    this.Sp.StopBits = System.IO.Ports.StopBits.None;
-                    break;
+                    // SerialPort takes no StopBits.None.
+                    MessageBox.Show("Please, select 1, 1.5 or 2 Stop Bits");
+                    return;
                 case 1:
                     this.Sp.StopBits = System.IO.Ports.StopBits.One;
                     break;
@@ -161,9 +163,13 @@ namespace GUI.Communications
             }
 
             int baudRate;
-            // If no rate is selected or the text is not a number, baudRate stays 0.
-            // SerialPort.BaudRate rejects 0 with ArgumentOutOfRangeException.
-            Int32.TryParse((string)this.cmbBaudRate.SelectedItem, out baudRate);
+            // The rate is the selected item or a typed value. Without one the dialog stays open,
+            // as SerialPort.BaudRate rejects 0 with ArgumentOutOfRangeException.
+            if (!Int32.TryParse(this.cmbBaudRate.Text, out baudRate) || baudRate <= 0)
+            {
+                MessageBox.Show("Please, select a Baud Rate");
+                return;
+            }
             this.Sp.BaudRate = baudRate;
             // SerialPort refuses a PortName change while open, so the port must be closed before
             // the next assignment.

@@ -54,6 +54,8 @@ namespace GUI.Controllers
                     sp.Close();
                     fOpen = true;
                 }
+                if (sp == null)
+                    sp = new System.IO.Ports.SerialPort();
                 sp.PortName = gSC.Sp.PortName;
                 sp.BaudRate = gSC.Sp.BaudRate;
                 sp.Parity = gSC.Sp.Parity;
@@ -88,6 +90,8 @@ namespace GUI.Controllers
                     sp.Close();
                     fOpen = true;
                 }
+                if (sp == null)
+                    sp = new System.IO.Ports.SerialPort();
                 sp.PortName = gSC.Sp.PortName;
                 sp.BaudRate = gSC.Sp.BaudRate;
                 sp.Parity = gSC.Sp.Parity;
@@ -106,6 +110,8 @@ namespace GUI.Controllers
         /// </summary>
         public bool open()
         {
+            if (sp == null)
+                return false;
             if (!sp.IsOpen)
             {
                 try
@@ -178,6 +184,10 @@ namespace GUI.Controllers
                 return null;
             byte[] data = new byte[length];
             sp.Read(data, 0, length);
+            foreach (ICommListener listener in readListeners)
+            {
+                listener.notifica(BitConverter.ToString(data));
+            }
             return data;
         }
 
@@ -200,8 +210,8 @@ namespace GUI.Controllers
 
         /// <summary>
         /// A length of 0 means read from offset to the end of data. For example, length 10 with
-        /// offset 4 asks for 6 bytes. Only TimeoutException becomes false; other exceptions
-        /// propagate.
+        /// offset 4 asks for 6 bytes. It waits until all of them have come. Only TimeoutException
+        /// becomes false; other exceptions propagate.
         /// </summary>
         public bool readCommMC5(ref byte[] data, int offset, int length = 0)
         {
@@ -209,7 +219,12 @@ namespace GUI.Controllers
             {
                 if(length==0)
                     length = data.Length - offset;
-                sp.Read(data, offset, length);
+                for (int n = 0; n < length; )
+                    n += sp.Read(data, offset + n, length - n);
+                foreach (ICommListener listener in readListeners)
+                {
+                    listener.notifica(BitConverter.ToString(data, offset, length));
+                }
                 return true;
             }
             catch (TimeoutException)
