@@ -53,6 +53,37 @@ namespace RtmFitter.Tests
             return d;
         }
 
+        /// <summary>
+        /// Answers, on the far end of a silent line, each request as the device would: a reply with
+        /// the status given for it, carrying the b4 bytes asked for by 'A' and nothing otherwise.
+        /// It stops when the line closes.
+        /// </summary>
+        public static void Respond(SerialPort farEnd, Func<byte[], int> status)
+        {
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        byte[] req = new byte[5];
+                        for (int n = 0; n < 5; ) n += farEnd.Read(req, n, 5 - n);
+                        int len = (req[1] == 'S' || req[1] == 'A') ? 0 : req[4];
+                        for (int n = 0; n < len; ) n += farEnd.Read(new byte[len], 0, len - n);
+                        byte[] r = new byte[5 + (req[1] == 'A' ? req[4] : 0)];
+                        r[0] = (byte)'*';
+                        r[1] = req[1];
+                        r[3] = (byte)status(req);
+                        r[4] = (byte)(r.Length - 5);
+                        farEnd.Write(r, 0, r.Length);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
         public void Dispose()
         {
             sc.close();

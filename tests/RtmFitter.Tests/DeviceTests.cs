@@ -33,7 +33,7 @@ namespace RtmFitter.Tests
         }
 
         [Fact]
-        public void SendCmd_AReplyNotStartingWithStarIsOutOfStep()
+        public void SendCmd_AReplyNotStartingWithStarIsOutOfStep_AndAMissingPayloadIsIncomplete()
         {
             SerialPort far;
             using (Device d = Device.Silent(out far))
@@ -43,6 +43,29 @@ namespace RtmFitter.Tests
                 byte[] resp;
                 Assert.Equal(31, d.protocol.SendCmd(RTMMetricsBlocks.LeerCanalBlock(0), out resp, 10));
                 Assert.Equal(0, resp[4]);
+
+                far.Write(new byte[] { (byte)'*', (byte)'Q', 0, 0, 10, 1, 2, 3 }, 0, 8);
+                Assert.Equal(2, d.protocol.SendCmd(RTMMetricsBlocks.LeerCanalBlock(0), out resp, 10));
+                d.sc.readComm();
+                far.Write(new byte[] { (byte)'*', (byte)'C', 0, 0, 0, (byte)'*', (byte)'C', 0, 0, 10, 1, 2, 3 }, 0, 13);
+                Assert.Equal(2, d.protocol.SendCmdCQ(RTMMetricsBlocks.LeerCanalBlock(0), out resp, 10));
+            }
+        }
+
+        [Fact]
+        public void Test_ASlowExternalPortIsAwaited()
+        {
+            SerialPort far;
+            using (Device d = Device.Silent(out far))
+            using (far)
+            {
+                Device.Respond(far, req =>
+                {
+                    Thread.Sleep(1500);
+                    return 0;
+                });
+                string answer;
+                Assert.Equal(0, d.protocol.SendToCom('2', "MEAS?", out answer));
             }
         }
 
@@ -147,6 +170,28 @@ namespace RtmFitter.Tests
                 Assert.Equal(new ushort[] { 101, 102, 999, 104, 105, 106, 107, 108 }, read.Select(c => c.SerialNumber));
                 Assert.Equal(new[] { 3, 2.5f, -1.25f }, new[] { read[2].B, read[4].A, read[4].B });
                 Assert.Equal(105f, read[4].R0);
+            }
+        }
+
+        [Fact]
+        public void Configuration_AFailedSerialOrFlagStepIsReported()
+        {
+            SerialPort far;
+            using (Device d = Device.Silent(out far))
+            using (far)
+            {
+                char failingCmd = 'a';
+                byte failingOffset = 0xC0;
+                Device.Respond(far, req => req[1] == failingCmd && req[3] == failingOffset ? 64 : 0);
+                Assert.Equal(64, d.protocol.WriteConfig(1, 1, null));
+                failingOffset = 0xC4;
+                Assert.Equal(64, d.protocol.WriteConfig(1, 1, null));
+
+                failingCmd = 'A';
+                uint serial;
+                byte gb;
+                string x0, x1, x2, x3;
+                Assert.Equal(64, d.protocol.ReadConfig(out serial, out gb, out x0, out x1, out x2, out x3, new List<CJProperty>()));
             }
         }
 

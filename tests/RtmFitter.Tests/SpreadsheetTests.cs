@@ -66,6 +66,7 @@ namespace RtmFitter.Tests
                 new[] { "~Nr:", "R0", "A", "B" },
                 new[] { "=101", "100,05", "~0,0039", "=-5.8E-07" },
                 new[] { "~102", "=99.98", "3.9e-3", "-0.0000006" },
+                new[] { "=" },
                 new string[] { null, "=1" });
             var list = ManagerExcelFile.LoadCJPropertyFile(path);
             Assert.Equal(new ushort[] { 101, 102 }, list.Select(p => p.SerialNumber));
@@ -82,7 +83,8 @@ namespace RtmFitter.Tests
             string path = Sheet(
                 new[] { "Manufacturer", "Device", "Serial" },
                 new[] { "Maker", "~SP-100", "=4321", "=2", "=420", "-200,5", "=25.5", "=1E-4", "=-2E-05", "3e-4", "=4E-05", "=-5E-06", "=6E-07" },
-                new[] { "Other", null, "=7", "=1", "=660", "=0", "=100", "=0", "=0", "=0", "=0", "=0", "=0" });
+                new[] { "Other", null, "=7", "=1", "=660", "=0", "=100", "=0", "=0", "=0", "=0", "=0", "=0" },
+                new[] { "=" });
             var list = ManagerExcelFile.LoadFileSSensorList(path);
             Assert.Equal(2, list.Count);
             var s = list[0];

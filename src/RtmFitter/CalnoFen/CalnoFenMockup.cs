@@ -118,9 +118,8 @@ namespace RtmFitter.CalnoFen
 
 		public override int GetHashCode()
 		{
-			// The hash is based on reference identity while Equals compares values, so equal
-			// objects can give different hashes in hashed collections.
-			return base.GetHashCode();
+			// Built from the same fields as Equals, so equal configs give equal hashes.
+			return (Canal ?? "").GetHashCode() ^ Sensor ^ (Config << 8);
 		}
 
 		public RTMChannelConfig Clone()
@@ -1013,7 +1012,7 @@ namespace RtmFitter.CalnoFen
 			if (res == 0 && resp != null && resp.Length > 5)
 			{
 				// Copies at most len bytes, and never more than the payload actually contains.
-				Array.Copy(resp, 5, data, 0, Math.Min(len, resp.Length - 5));
+				Array.Copy(resp, 5, data, dataOffset, Math.Min(len, resp.Length - 5));
 			}
 
 			return res;
@@ -1029,7 +1028,7 @@ namespace RtmFitter.CalnoFen
 			byte[] cmd;
 
 			//Escritura Bloque 3: Datos de Ajuste
-			cmd = RTMMetricsBlocks.AjusteCalnoFenWriteBlock(RTMoffset, len, data);
+			cmd = RTMMetricsBlocks.AjusteCalnoFenWriteBlock(RTMoffset, len, data.Skip(dataOffset).ToArray());
 
 			int res = SendCmd(cmd, out resp);
 
@@ -1052,27 +1051,33 @@ namespace RtmFitter.CalnoFen
 			{
 				serial = BitConverter.ToUInt32(data, 0);
 			}
-			// Returns only the status of the last step, so earlier failures can be hidden.
+			else return res;
+			// A failed serial, flag or info step ends the read with its status.
 			data = new byte[1];// flags
 			res = ReadAjuste(data, 0xC4, 1);
 			if (res == 0)
 			{
 				gb = (byte)(data[0] & 0x01);
 			}
+			else return res;
 
 			res = ReadGeneralInfo('0', out info);
 			if (res == 0) x0 = info.Trim();
+			else return res;
 		
 			res = ReadGeneralInfo('1', out info);
 			if (res == 0) x1 = info.Trim();
+			else return res;
 				
 
 			res = ReadGeneralInfo('2', out info);
 			if (res == 0) x2 = info.Trim();
+			else return res;
 
 	
 			res=ReadGeneralInfo('3', out info);
 			if (res == 0) x3 = info.Trim();
+			else return res;
 
 
 			cjs.Clear();
@@ -1103,6 +1108,7 @@ namespace RtmFitter.CalnoFen
 			int res = 0;
 			byte[] data = BitConverter.GetBytes(serial);
 			res = WriteAjuste(data, 0xC0, 4);//Número de serie
+			if (res != 0) return res;
 			data = new byte[1];
 			// The flag byte is read back first so that only bit 0 is changed and the other bits
 			// are kept.
@@ -1110,8 +1116,9 @@ namespace RtmFitter.CalnoFen
 			if (res == 0)
 			{
 				data[0] = (byte)((data[0] & 0xFE) | (gb & 0x01));
-				WriteAjuste(data, 0xC4, 1);
+				res = WriteAjuste(data, 0xC4, 1);
 			}
+			if (res != 0) return res;
 			// Entries that are missing or null are skipped, which keeps the stored record at that
 			// slot. Position i in the list maps to slot i.
 			for (int i = 0; i < 8; i++)
@@ -1129,6 +1136,7 @@ namespace RtmFitter.CalnoFen
 					tmp = BitConverter.GetBytes(cjs[i].B);
 					Array.Copy(tmp, 0, data, 10, 4);
 					res = WriteAjuste(data, (byte)(0x50 + i * 14), 14);
+					if (res != 0) return res;
 				}
 			}
 			return res;
@@ -1145,15 +1153,14 @@ namespace RtmFitter.CalnoFen
 			// changed values.
 			int tempTimeout = Timeout;
 			int tempReintentos = ReintentosPorTimeout;
-			// Note that SendCmd's loop timing comes from numIntentos and its fixed 100 ms sleep,
-			// not from these two properties.
+			// SendCmd's loop sleeps 100 ms per attempt, so these two become its attempt count.
 			Timeout = 2100;
 			ReintentosPorTimeout = 2;
 			try
 			{
 				byte[] cmd = RTMMetricsBlocks.SendComExtStr(puerto, datos);
 
-				res = SendCmd(cmd, out resp, -10);
+				res = SendCmd(cmd, out resp, -(Timeout * ReintentosPorTimeout / 100));
 
 				if (res == 0 && resp != null && resp.Length > 5)
 				{
@@ -1242,10 +1249,9 @@ namespace RtmFitter.CalnoFen
 			} while (num > 0);
 
 			// Reached when the attempts run out. Status 2 ("Block is incomplete") is returned if
-			// no full header came; otherwise the header's own status is returned even if the
-			// payload is missing.
+			// no full header or not all of its payload came.
 			respuesta = buff;
-			if (buff == null || buff.Length < 5) return 2;
+			if (buff == null || buff.Length < 5 + len) return 2;
 			return buff[3];
 		}
 
@@ -1323,7 +1329,7 @@ namespace RtmFitter.CalnoFen
 			} while (num > 0);
 
 			respuesta = buff;
-			if (buff == null || buff.Length < 5) return 2;
+			if (buff == null || buff.Length < 5 + len) return 2;
 			return buff[3];
 		}
 

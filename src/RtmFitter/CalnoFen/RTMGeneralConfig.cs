@@ -110,7 +110,7 @@ namespace RtmFitter.CalnoFen
         }
  
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return Flags ^ (Decimales << 8) ^ CJManual.GetHashCode();
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace RtmFitter.Tools
                 return "null";
 
             StringBuilder sb = new StringBuilder("[");
-            if (data.Length > offset)
+            if (data.Length > offset && len > 0)
                 sb.Append(data[offset]);
 
             for (int i = offset + 1; i < offset + len; i++)

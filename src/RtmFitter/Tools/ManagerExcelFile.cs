@@ -55,9 +55,9 @@ namespace RtmFitter.Tools
                         string cellRef = "A" + count.ToString();
                         c = worksheetPart.Worksheet.Descendants<Cell>().Where(d => d.CellReference == cellRef).FirstOrDefault();
                         string v = GetCellValue(workbookpart, c);
-                        // The table ends at the first row whose A cell is absent from the sheet. A
-                        // cell that exists but holds no text still reaches the parse below.
-                        if (v != null)
+                        // The table ends at the first row whose A cell is absent from the sheet or
+                        // holds no text.
+                        if (!string.IsNullOrEmpty(v))
                         {
                             CJProperty p = new CJProperty();
                             // Column A must hold an integer from 0 to 65535, or ushort.Parse
@@ -129,9 +129,9 @@ namespace RtmFitter.Tools
                         string cellRef = "A" + count.ToString();
                         c = worksheetPart.Worksheet.Descendants<Cell>().Where(d => d.CellReference == cellRef).FirstOrDefault();
                         string v = GetCellValue(workbookpart, c);
-                        // A row counts as data only while its A cell exists. The first absent A
-                        // cell ends the table.
-                        if (v != null)
+                        // A row counts as data only while its A cell holds text. The first absent
+                        // or empty A cell ends the table.
+                        if (!string.IsNullOrEmpty(v))
                         {
                             RtmFitter.CalnoFen.CalnoFenSpecialSensorConfig p = new CalnoFen.CalnoFenSpecialSensorConfig();
                             p.Manufacturer =v;
