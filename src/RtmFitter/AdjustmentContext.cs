@@ -1948,6 +1948,8 @@ namespace RtmFitter
                 MsgError="";
                 ThreadAction = new Action(() =>
                 {
+                    try
+                    {
                         decimal m = 1;
                         decimal b = 0;
 
@@ -1977,8 +1979,8 @@ namespace RtmFitter
                             decimal A0I1 = (mVzeroV - b) / m;
                             decimal A1I1 = (mVspanV - b) / m;
                             // The zero and span readings must differ and m must be non-zero.
-                            // Otherwise this decimal division throws DivideByZeroException on the
-                            // read thread.
+                            // Otherwise this decimal division throws DivideByZeroException, which
+                            // the catch below turns into MsgError.
                             decimal mVAlfa = (mVspanR - mVzeroR) / (A1I1 - A0I1);
 
                             decimal mVBetaCalc = mVAlfa * (mVzeroR - A0I1);
@@ -1989,6 +1991,11 @@ namespace RtmFitter
                                 mVBeta = Decimal.Round(mVBetaCalc, 6);
                             }));
                         }
+                    }
+                    catch (Exception err)
+                    {
+                        MsgError = err.Message;
+                    }
                         ThreadAction = null;
 
                 });
@@ -2228,6 +2235,8 @@ namespace RtmFitter
                 ThreadAction = new Action(() =>
                 {
                     //Cal
+                    try
+                    {
                         decimal m = 1;
                         decimal b = 0;
                         float alpha2;
@@ -2266,6 +2275,11 @@ namespace RtmFitter
                                 R400Beta = Decimal.Round(R400BetaCalc, 6);
                             }));
                         }
+                    }
+                    catch (Exception err)
+                    {
+                        MsgError = err.Message;
+                    }
                     ThreadAction = null;
 
                 });
@@ -2497,6 +2511,8 @@ namespace RtmFitter
                 ThreadAction = new Action(() =>
                 {
                     //Cal
+                    try
+                    {
                         decimal m = 1;
                         decimal b = 0;
                         float alpha2;
@@ -2526,6 +2542,11 @@ namespace RtmFitter
                                 R4KBeta = Decimal.Round(R4KBetaCalc, 6);
                             }));
                         }
+                    }
+                    catch (Exception err)
+                    {
+                        MsgError = err.Message;
+                    }
                     ThreadAction = null;
 
                 });
@@ -2705,11 +2726,12 @@ namespace RtmFitter
         }
 
         /// <summary>
-        /// This runs on the UI thread and calls the protocol directly, outside the ThreadAction
-        /// queue used by the other commands.
+        /// Queued in ThreadAction like the other commands, so the read thread makes the requests.
         /// </summary>
         void Execute_CalcCJCommand(object parameter)
         {
+            ThreadAction = new Action(() =>
+            {
             for (int i = 0; i < 8; i++)
             {
                 byte[] data = new byte[4];
@@ -2746,6 +2768,8 @@ namespace RtmFitter
                     }
                 }
             }
+            ThreadAction = null;
+            });
         }
 
 
@@ -2985,11 +3009,17 @@ namespace RtmFitter
                                         else if (LabIndex == 2) lab = "Vellelia Oy Ab";
                                         else lab = Laboratory;
 
-                                        // This runs directly on the UI thread, not through
-                                        // ThreadAction, and only the laboratory and date are sent.
-                                        // The adjustments themselves are written by their own
-                                        // commands.
-                                        AppGlobal.protocol.WriteAjuste_Lab(lab, AdjustmentDate);
+                                        // Queued in ThreadAction, and only the laboratory and date
+                                        // are sent. The adjustments themselves are written by their
+                                        // own commands.
+                                        DateTime date = AdjustmentDate;
+                                        ThreadAction = new Action(() =>
+                                        {
+                                            int error = AppGlobal.protocol.WriteAjuste_Lab(lab, date);
+                                            if (error != CalnoFenErrorCodes.RTMERR_NONE)
+                                                MsgError = CalnoFenErrorCodes.GetErrorMsg(error);
+                                            ThreadAction = null;
+                                        });
                         }
                     }
         }

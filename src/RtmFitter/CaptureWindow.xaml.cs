@@ -48,20 +48,21 @@ namespace RtmFitter
             this.graph.GraphPane.XAxis.Title.Text = "Time (s)";
             this.graph.GraphPane.YAxis.Title.Text = "Temperature °C";
 
-            // Curves are numbered by position among the selected channels, not by channel number.
+            // Curve i is the i-th selected channel, and n is that channel's position.
             lstPoints = new PointPairList[selectedChannels];
             for (int i = 0; i < selectedChannels; i++)
             {
                 lstPoints[i] = new PointPairList();
                 string name;
+                int n = tc.Channels.IndexOf(tc.Channels.Where(c => c.IsSelected).ElementAt(i));
                 // Positions 0-7 are named TC1-TC8, 8-15 R1-R8, and 16 and up PRT1, PRT2. With
-                // channel 3 unselected, the third curve is still named TC3.
-                if (i < 8)
-                    name = "TC" + (i + 1);
-                else if (i < 16)
-                    name = "R" + (i - 7);
+                // channel 3 unselected, the third curve is named after the next selected channel.
+                if (n < 8)
+                    name = "TC" + (n + 1);
+                else if (n < 16)
+                    name = "R" + (n - 7);
                 else
-                    name = "PRT" + (i - 15);
+                    name = "PRT" + (n - 15);
 
                 graph.GraphPane.AddCurve(name, lstPoints[i], listColors[i], SymbolType.None);
             }
@@ -77,7 +78,8 @@ namespace RtmFitter
             this.DataContext = new CaptureContext(this, tc);
 
 
-            // Runs on the UI thread every 60 000 ms for the life of the window.
+            // Runs on the UI thread every 60 000 ms for the life of the window; Window_Closed
+            // disposes it.
             timer1 = new System.Windows.Forms.Timer();
             timer1.Tick += new EventHandler(timer1_Tick);
             timer1.Interval = 60000; // 60 seconds
@@ -97,6 +99,7 @@ namespace RtmFitter
             // otherwise the session keeps calling into a closed window.
             tc.Readed -= ((CaptureContext)this.DataContext).Tc_Readed;
             tc.EndRead -= ((CaptureContext)this.DataContext).Tc_EndRead;
+            timer1.Dispose();
         }
     }
 }

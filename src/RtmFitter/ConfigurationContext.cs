@@ -184,9 +184,11 @@ namespace RtmFitter
                 }
                 else
                 {
-                    // Two characters are skipped, so "CJ5" gives 5. The slot list must already
-                    // hold that many entries.
+                    // Two characters are skipped, so "CJ5" gives 5. Missing slots before it are
+                    // filled with null, which Write skips, keeping the device's record there.
                     int numCJ = Int32.Parse(cj.Substring(2));
+                    while (CJPropertyList.Count < numCJ)
+                        CJPropertyList.Add(null);
                     CJPropertyAllList[newIndex].CJNumber = numCJ;
                     CJPropertyList[numCJ - 1] = CJPropertyAllList[newIndex];
                 }
@@ -333,6 +335,8 @@ namespace RtmFitter
                         }
                     }
                 }
+                else
+                    MsgError = CalnoFenErrorCodes.GetErrorMsg(myResult);
 
             }
             catch (Exception ex)

@@ -970,9 +970,11 @@ namespace RtmFitter
                     AppGlobal.sc.close();
                     AppGlobal.sc = null;
                 }
-                // Closes the window when the loop ends or when the port cannot be opened.
+                // Closes the window when the loop ends or when the port cannot be opened, and stops
+                // the temperature timer with it.
                 window.Dispatcher.Invoke((Action)(() =>
                 {
+                    dispatcherTimer.Stop();
                     window.Close();
                 }));
             }
