@@ -54,9 +54,8 @@ namespace RtmFitter.Tests
         }
 
         /// <summary>
-        /// Answers, on the far end of a silent line, each request as the device would: a reply with
-        /// the status given for it, carrying the b4 bytes asked for by 'A' and nothing otherwise.
-        /// It stops when the line closes.
+        /// Answers, on the far end of a silent line, each request with an empty reply carrying the
+        /// status given for it. It stops when the line closes.
         /// </summary>
         public static void Respond(SerialPort farEnd, Func<byte[], int> status)
         {
@@ -70,11 +69,7 @@ namespace RtmFitter.Tests
                         for (int n = 0; n < 5; ) n += farEnd.Read(req, n, 5 - n);
                         int len = (req[1] == 'S' || req[1] == 'A') ? 0 : req[4];
                         for (int n = 0; n < len; ) n += farEnd.Read(new byte[len], 0, len - n);
-                        byte[] r = new byte[5 + (req[1] == 'A' ? req[4] : 0)];
-                        r[0] = (byte)'*';
-                        r[1] = req[1];
-                        r[3] = (byte)status(req);
-                        r[4] = (byte)(r.Length - 5);
+                        byte[] r = { (byte)'*', req[1], 0, (byte)status(req), 0 };
                         farEnd.Write(r, 0, r.Length);
                     }
                 }

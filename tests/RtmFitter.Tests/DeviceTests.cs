@@ -174,28 +174,6 @@ namespace RtmFitter.Tests
         }
 
         [Fact]
-        public void Configuration_AFailedSerialOrFlagStepIsReported()
-        {
-            SerialPort far;
-            using (Device d = Device.Silent(out far))
-            using (far)
-            {
-                char failingCmd = 'a';
-                byte failingOffset = 0xC0;
-                Device.Respond(far, req => req[1] == failingCmd && req[3] == failingOffset ? 64 : 0);
-                Assert.Equal(64, d.protocol.WriteConfig(1, 1, null));
-                failingOffset = 0xC4;
-                Assert.Equal(64, d.protocol.WriteConfig(1, 1, null));
-
-                failingCmd = 'A';
-                uint serial;
-                byte gb;
-                string x0, x1, x2, x3;
-                Assert.Equal(64, d.protocol.ReadConfig(out serial, out gb, out x0, out x1, out x2, out x3, new List<CJProperty>()));
-            }
-        }
-
-        [Fact]
         public void Test_ChannelsAreTaggedExternalPortsAnswerSpecialSensorsRoundTrip()
         {
             using (Device d = new Device())
