@@ -54,7 +54,7 @@ namespace RtmFitter
             {
                 lstPoints[i] = new PointPairList();
                 string name;
-                int n = tc.Channels.IndexOf(tc.Channels.Where(c => c.IsSelected).ElementAt(i));
+                int n = tc.Channels.Where(c => c.IsSelected).ElementAt(i).Index;
                 // Positions 0-7 are named TC1-TC8, 8-15 R1-R8, and 16 and up PRT1, PRT2. With
                 // channel 3 unselected, the third curve is named after the next selected channel.
                 if (n < 8)
