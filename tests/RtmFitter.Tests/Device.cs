@@ -54,10 +54,10 @@ namespace RtmFitter.Tests
         }
 
         /// <summary>
-        /// Answers, on the far end of a silent line, each request with an empty reply carrying the
-        /// status given for it. It stops when the line closes.
+        /// Answers, on the far end of a silent line, each request with an empty success reply
+        /// delayMs after it came. It stops when the line closes.
         /// </summary>
-        public static void Respond(SerialPort farEnd, Func<byte[], int> status)
+        public static void Respond(SerialPort farEnd, int delayMs)
         {
             new Thread(() =>
             {
@@ -69,7 +69,8 @@ namespace RtmFitter.Tests
                         for (int n = 0; n < 5; ) n += farEnd.Read(req, n, 5 - n);
                         int len = (req[1] == 'S' || req[1] == 'A') ? 0 : req[4];
                         for (int n = 0; n < len; ) n += farEnd.Read(new byte[len], 0, len - n);
-                        byte[] r = { (byte)'*', req[1], 0, (byte)status(req), 0 };
+                        Thread.Sleep(delayMs);
+                        byte[] r = { (byte)'*', req[1], 0, 0, 0 };
                         farEnd.Write(r, 0, r.Length);
                     }
                 }

@@ -59,11 +59,7 @@ namespace RtmFitter.Tests
             using (Device d = Device.Silent(out far))
             using (far)
             {
-                Device.Respond(far, req =>
-                {
-                    Thread.Sleep(1500);
-                    return 0;
-                });
+                Device.Respond(far, 1500);
                 string answer;
                 Assert.Equal(0, d.protocol.SendToCom('2', "MEAS?", out answer));
             }
