@@ -99,7 +99,7 @@ namespace RtmFitter
             set {
                 // The configuration saved when the CJ tab was entered is restored before the index
                 // changes, so the forced thermocouple settings never leak into the other tabs.
-                if (AppGlobal.Config.TabIndex == 3 && Old_CJ_GeneralConfig!=null)
+                if (AppGlobal.Config.TabIndex == CJTabIndex && Old_CJ_GeneralConfig!=null)
                 {
                     AppGlobal.Config.GeneralConfig = Old_CJ_GeneralConfig.Clone();
                     Old_CJ_GeneralConfig = null;
@@ -110,7 +110,7 @@ namespace RtmFitter
                 // Entering the CJ tab saves a copy of the general configuration and then forces
                 // isolated thermocouple mode, filter 1, °C and Decimales=1. Leaving the tab puts
                 // the copy back.
-                if (value == 3) //Thermocouple configuration
+                if (value == CJTabIndex) //Thermocouple configuration
                 {
                     Old_CJ_GeneralConfig = AppGlobal.Config.GeneralConfig.Clone();
                     AppGlobal.Config.GeneralConfig.Isolated_TC_Flag = true;
@@ -1116,12 +1116,12 @@ namespace RtmFitter
         {
             get
             {
-                return AppGlobal.Config.GetChannelIndex(3);  //3=> CJ TAB
+                return AppGlobal.Config.GetChannelIndex(CJTabIndex);
             }
 
             set
             {
-                AppGlobal.Config.SetChannelIndex(3, value);  //3=> CJ TAB
+                AppGlobal.Config.SetChannelIndex(CJTabIndex, value);
                 RaisePropertyChangedEvent(MethodBase.GetCurrentMethod().Name.Substring(4));
                 RaisePropertyChangedEvent("CJ_Grupo");
 
@@ -1515,7 +1515,7 @@ namespace RtmFitter
                             else System.Threading.Thread.Sleep(100);
                         }
                     }
-                    else if (ReadThreadIsOn && tabind == 3)  //CJ
+                    else if (ReadThreadIsOn && tabind == CJTabIndex)
                     {
                         // The CJ tab sends a clone, so the device write does not work on the live
                         // configuration the UI may be editing at the same time.
@@ -1524,7 +1524,7 @@ namespace RtmFitter
                         AppGlobal.protocol.WriteGeneralConf(cgc);
 
                         ReadingColorIndex++;
-                        if (ReadingColorIndex >= 2) ReadingColorIndex = 0;
+                        if (ReadingColorIndex >= NumReadingColors) ReadingColorIndex = 0;
 
                         int nblocks = 0;
                         for (int i = 0; i < 8 && ReadThreadIsOn; i++)
@@ -1758,7 +1758,7 @@ namespace RtmFitter
                 case 2: //R4K
                     Refresh_R4K();
                     break;
-                case 3: //CJ
+                case CJTabIndex:
                     Refresh_CJ();
                     break;
             }

@@ -147,7 +147,7 @@ namespace RtmFitter
                     sc.sp.Parity = Parity.Space;
                     break;
                 default:
-                    sc.sp.Parity = Parity.None;
+                    sc.sp.Parity = APP_SERIALPORT_PARITY_DEFAULT;
                     break;
             }
 
@@ -155,7 +155,7 @@ namespace RtmFitter
             if (int.TryParse(databits, out j))
                 sc.sp.DataBits = j;
             else
-                sc.sp.DataBits = 8;
+                sc.sp.DataBits = APP_SERIALPORT_DATABITS_DEFAULT;
 
             // Accepts either the enum name, as written by StopBits.ToString() ("OnePointFive"), or
             // its numeral ("1.5").
@@ -178,7 +178,7 @@ namespace RtmFitter
                     sc.sp.StopBits = StopBits.Two;
                     break;
                 default:
-                    sc.sp.StopBits = StopBits.One;
+                    sc.sp.StopBits = APP_SERIALPORT_STOPBITS_DEFAULT;
                     break;
             }
 
@@ -186,14 +186,14 @@ namespace RtmFitter
             if (int.TryParse(timeout, out t))
                 AppGlobal.Timeout = t;
             else
-                AppGlobal.Timeout = 25;
+                AppGlobal.Timeout = CalnoFenProtocol.DefaultTimeout;
 
 
             int r;
             if (int.TryParse(reintentos, out r))
                 AppGlobal.ReintentosPorTimeout = r;
             else
-                AppGlobal.ReintentosPorTimeout = 20;
+                AppGlobal.ReintentosPorTimeout = CalnoFenProtocol.DefaultReintentosPorTimeout;
         }
 
 

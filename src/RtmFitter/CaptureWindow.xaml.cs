@@ -90,7 +90,7 @@ namespace RtmFitter
         // Periodically simulate a key event to keep the computer from entering sleep mode.
         private void timer1_Tick(Object sender, EventArgs e)
         {
-            RtmFitter.Tools.PInvoke.keybd_event(0xa0, 0x45, 0x0002, 0);
+            RtmFitter.Tools.PInvoke.keybd_event(RtmFitter.Tools.PInvoke.VK_LSHIFT, 0x45, RtmFitter.Tools.PInvoke.KEYEVENTF_KEYUP, 0);
         }
 
         private void Window_Closed(object sender, EventArgs e)

@@ -24,8 +24,8 @@ namespace RtmFitter.Tests
         {
             SerialCommunication saved = new SerialCommunication();
             saved.sp = new SerialPort(line);
-            AppGlobal.Timeout = 25;
-            AppGlobal.ReintentosPorTimeout = 20;
+            AppGlobal.Timeout = CalnoFenProtocol.DefaultTimeout;
+            AppGlobal.ReintentosPorTimeout = CalnoFenProtocol.DefaultReintentosPorTimeout;
             AppGlobal.WriteAppSerialPortSetup(saved);
             Settings.Refresh();
 
