@@ -1629,7 +1629,7 @@ namespace RtmFitter
                 indexG = 0; //mV => 0
                 AppGlobal.Config.SetGroupIndex(0, 0); 
                 int oldc = mV_Channel_Index;
-                byte oldsondatype = (byte)0;
+                byte oldsondatype = 0;
                 if (mV_SensorType_Index!=null) oldsondatype=mV_SensorType_Index.RTMCode; 
                 mV_Channel_Items.Clear();
                 mV_Channel_Items.Add("Channel 1");
@@ -1668,7 +1668,7 @@ namespace RtmFitter
                 indexG = 1; //R400 => 1
 
                 int oldc = R400_Channel_Index;
-                byte oldsondatype = (byte)0;
+                byte oldsondatype = 0;
                 if (R400_SensorType_Index!=null) oldsondatype=R400_SensorType_Index.RTMCode; 
                 R400_Channel_Items.Clear();
                 R400_Channel_Items.Add("Channel 1");
@@ -1707,7 +1707,7 @@ namespace RtmFitter
                 indexG = 1; //R4000 => 1
 
                 int oldc = R4K_Channel_Index;
-                byte oldsondatype = (byte)0;
+                byte oldsondatype = 0;
                 if (R4K_SensorType_Index!=null) oldsondatype=R4K_SensorType_Index.RTMCode; 
                 R4K_Channel_Items.Clear();
                 R4K_Channel_Items.Add("Channel 1");

@@ -883,8 +883,7 @@ namespace RtmFitter
                                 byte[] rxBuffer = null;
                                 byte[] cq;
                                 var canalnext = Channels[nextChannel].Canal;
-                                byte b = canalnext.Config;
-                                cq = RTMMetricsBlocks.Leer_and_ConfiguraBlock(Channels[nextChannel].Canal.Canal.ToCharArray(), Channels[nextChannel].Canal.Sensor, b);
+                                cq = RTMMetricsBlocks.Leer_and_ConfiguraBlock(canalnext.Canal.ToCharArray(), canalnext.Sensor, canalnext.Config);
                                 result = AppGlobal.protocol.SendCmdCQ(cq, out rxBuffer, maxTiempo1Lectura);
                                 if (result == 0 && rxBuffer != null)
                                 {
@@ -902,9 +901,7 @@ namespace RtmFitter
                             }
                             else
                             {
-                                byte cj = conf;
-
-                                result = AppGlobal.protocol.ReadChanel(canalsel, chanconf.Sensor, cj, out lectura, out data, maxTiempo1Lectura);
+                                result = AppGlobal.protocol.ReadChanel(canalsel, chanconf.Sensor, conf, out lectura, out data, maxTiempo1Lectura);
                             }
 
                             if (result == 0)

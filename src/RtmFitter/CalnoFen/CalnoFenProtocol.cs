@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using GUI.Controllers;
 using System.Threading;
-using RtmFitter.Tools;
 
 namespace RtmFitter.CalnoFen
 {
@@ -740,7 +739,6 @@ namespace RtmFitter.CalnoFen
 
 			byte[] resp;
 			byte[] cmd = RTMMetricsBlocks.ConfiguraSensorEspecialReadBlock(sensor, 0, 57);
-			string datos = cmd.ByteArrayToString(0, 5);
 
 			int res = SendCmd(cmd, out resp, -10);
 			if (res == 0 && resp != null)
@@ -762,7 +760,6 @@ namespace RtmFitter.CalnoFen
 
 			byte[] resp;
 			byte[] cmd = RTMMetricsBlocks.ConfiguraSensorEspecialWriteBlock(sensor, 0, 57, config.ToArray());
-			string datos = cmd.ByteArrayToString(0, 62);
 
 			int res = SendCmd(cmd, out resp, -10);
 

@@ -105,8 +105,7 @@ namespace RtmFitter.CalnoFen
 
         public RTMGeneralConfig Clone()
         {
-            RTMGeneralConfig retorno = new RTMGeneralConfig(this.Flags, this.Decimales, this.CJManual);
-            return retorno;
+            return new RTMGeneralConfig(this.Flags, this.Decimales, this.CJManual);
         }
  
         public override int GetHashCode() {
