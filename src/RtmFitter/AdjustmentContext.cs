@@ -498,7 +498,7 @@ namespace RtmFitter
             }
         }
 
-        public string _R400ReadingUnit = "";
+        private string _R400ReadingUnit = "";
         public string R400ReadingUnit
         {
             get { return _R400ReadingUnit; }
@@ -787,7 +787,7 @@ namespace RtmFitter
             }
         }
 
-        public string _R4KReadingUnit = "";
+        private string _R4KReadingUnit = "";
         public string R4KReadingUnit
         {
             get { return _R4KReadingUnit; }
@@ -2867,7 +2867,7 @@ namespace RtmFitter
         void Execute_WriteCJCommand(object parameter)
         {
             MsgError="";
-            ThreadAction = new Action(dw);
+            ThreadAction = new Action(WriteCJOffsets);
 
           // The action is logged as soon as the write is queued, before the read thread runs it.
           MainContext.AddAction("Adjustment CJ Write");
@@ -2876,7 +2876,7 @@ namespace RtmFitter
         /// Offsets are recomputed from the latest readings before being written, so WriteCJ does
         /// not depend on Calc having been pressed.
         /// </summary>
-        private void dw()
+        private void WriteCJOffsets()
         {
                 for (int i = 0; i < 8; i++)
                 {

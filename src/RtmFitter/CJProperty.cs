@@ -73,10 +73,7 @@ namespace RtmFitter
             }
         }
 
-        /// <summary>
-        /// This field is public, so a direct write to it raises no change event.
-        /// </summary>
-        public float _B;
+        float _B;
         public float B
         {
             get { return _B; }

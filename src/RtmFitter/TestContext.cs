@@ -9,7 +9,6 @@ namespace RtmFitter
     using System.Collections.ObjectModel;
     using System.ComponentModel;
     using System.Linq;
-    using System.Reflection;
     using System.Threading;
     using System.Windows;
     using System.Windows.Documents;
@@ -151,9 +150,9 @@ namespace RtmFitter
                 RaisePropertyChangedEvent(nameof(Temperature));
                 RaisePropertyChangedEvent(nameof(Units_Index));
                 RaisePropertyChangedEvent(nameof(IsR400));
-                RaisePropertyChangedEvent("IsR4K");
+                RaisePropertyChangedEvent(nameof(IsR4K));
                 RaisePropertyChangedEvent(nameof(Is1mA));
-                RaisePropertyChangedEvent("Is141mA");
+                RaisePropertyChangedEvent(nameof(Is141mA));
             }
         }
 
@@ -397,9 +396,7 @@ namespace RtmFitter
             {
                 if (ChannelIndex == -1) return;
                 AppGlobal.Config.SetResistence_Config((byte)ChannelIndex, !value);
-                // Raises "R400", the getter name "set_IsR400" minus its first 4 characters, not
-                // "IsR400".
-                RaisePropertyChangedEvent(MethodBase.GetCurrentMethod().Name.Substring(4));
+                RaisePropertyChangedEvent(nameof(IsR400));
             }
         }
 
@@ -795,7 +792,7 @@ namespace RtmFitter
 
                 int channel = 0;
                 int nextChannel = -1;
-                bool IsBlocked = true;
+                bool resendGeneralConf = true;
                 while (ReadThreadIsOn)
                 {
                     // Set by the 10-second timer. The flag is cleared before the read, so a failed
@@ -831,7 +828,7 @@ namespace RtmFitter
                     // replaces it.
                     if (ThreadAction != null) 
                     {
-                        IsBlocked = true;
+                        resendGeneralConf = true;
                         ThreadAction();
                     }
                     // Channels are polled only while the first tab is shown. The index still moves
@@ -843,10 +840,11 @@ namespace RtmFitter
 
                         // Rewrites the general configuration to the device when a queued command
                         // has just run, or when the UI has changed it since the last write.
-                        // IsBlocked starts true, so the first selected channel always sends it.
-                        if (IsBlocked || !AppGlobal.Config.GeneralConfig.Equals(AppGlobal.OldConfig.GeneralConfig) )
+                        // resendGeneralConf starts true, so the first selected channel always
+                        // sends it.
+                        if (resendGeneralConf || !AppGlobal.Config.GeneralConfig.Equals(AppGlobal.OldConfig.GeneralConfig) )
                         {
-                            IsBlocked = false;
+                            resendGeneralConf = false;
                             // Stores a clone, so later edits to Config.GeneralConfig make Equals
                             // fail and trigger the next write.
                             AppGlobal.OldConfig.GeneralConfig = AppGlobal.Config.GeneralConfig.Clone();
@@ -911,11 +909,11 @@ namespace RtmFitter
                                 // 1-based; field 1 is the reading; field 2 is the units; field 4
                                 // is the info text. A reply with fewer fields throws, and the
                                 // catch below drops it.
-                                string[] swi = data.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
+                                string[] resppart = data.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
 
                                 try
                                 {
-                                    int indCanal = int.Parse(swi[0].Substring(2)) - 1;
+                                    int indCanal = int.Parse(resppart[0].Substring(2)) - 1;
                                     // Only a reply for the expected channel is shown. Any other
                                     // reply resets the pipeline and repeats this channel.
                                     if (indCanal == channel)
@@ -924,13 +922,13 @@ namespace RtmFitter
                                         {
                                             if (tabind == 0)
                                             {
-                                                lectura = decimal.Parse(swi[1], System.Globalization.CultureInfo.InvariantCulture);
+                                                lectura = decimal.Parse(resppart[1], System.Globalization.CultureInfo.InvariantCulture);
 
                                                 var ch = Channels[indCanal];
                                                 ch.Color = ReadColors[ColorIndex];
-                                                ch.Reading = swi[1];
-                                                ch.Units = (swi[2] ?? "").Replace('?', '°');
-                                                ch.Info = swi[4];
+                                                ch.Reading = resppart[1];
+                                                ch.Units = (resppart[2] ?? "").Replace('?', '°');
+                                                ch.Info = resppart[4];
                                                 OnReaded(new ReadEventArgs(ch, indCanal));
                                             }
                                         }));

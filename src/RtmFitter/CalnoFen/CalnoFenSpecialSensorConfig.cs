@@ -26,7 +26,7 @@ namespace RtmFitter.CalnoFen
             byte[] data = new byte[64];
             byte[] tmp;
             // Running write position: each field advances it by its own byte size.
-            int descentralizo = 0;
+            int offset = 0;
 
             String str;
 
@@ -40,8 +40,8 @@ namespace RtmFitter.CalnoFen
             // first 8 are encoded.
             if (str.Length < 8) str += " ".PadRight(8);
             // Non-ASCII characters are encoded as '?', so they do not come back unchanged.
-            System.Text.Encoding.ASCII.GetBytes(str, 0, 8, data, descentralizo);
-            descentralizo += 8;
+            System.Text.Encoding.ASCII.GetBytes(str, 0, 8, data, offset);
+            offset += 8;
 
             // Conversion de string a array de char
             str = DeviceId;
@@ -49,46 +49,46 @@ namespace RtmFitter.CalnoFen
             str = str.Trim();
             if (str.Length > 8) str = str.Substring(0, 8);
             if (str.Length < 8) str += " ".PadRight(8);
-            System.Text.Encoding.ASCII.GetBytes(str, 0, 8, data, descentralizo);
-            descentralizo += 8;
+            System.Text.Encoding.ASCII.GetBytes(str, 0, 8, data, offset);
+            offset += 8;
 
             // BitConverter uses the machine's byte order, which is little-endian on x86/x64
             // Windows.
             tmp = BitConverter.GetBytes(SerialNumber);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
 
             // Single byte at offset 20, so every float after it starts at an odd offset (21, 25,
             // ...).
-            data[descentralizo] = TypeSPRT;
-            descentralizo++;
+            data[offset] = TypeSPRT;
+            offset++;
             tmp = BitConverter.GetBytes(LimitH);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(LimitL);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(R01);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(an);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(bn);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(ap);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(bp);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(cp);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
             tmp = BitConverter.GetBytes(dp);
-            Array.Copy(tmp, 0, data, descentralizo, 4);
-            descentralizo += 4;
+            Array.Copy(tmp, 0, data, offset, 4);
+            offset += 4;
 
             return data;
         }
