@@ -168,8 +168,7 @@ namespace RtmFitter
         {
             get
             {
-                byte key=mV_CalcTotalChannelIndex();
-               return Config.GetCJ_Config(key);
+               return Config.GetCJ_Config(mV_CalcTotalChannelIndex());
             }
 
             set
