@@ -53,16 +53,10 @@ namespace RtmFitter
             for (int i = 0; i < selectedChannels; i++)
             {
                 lstPoints[i] = new PointPairList();
-                string name;
                 int n = tc.Channels.Where(c => c.IsSelected).ElementAt(i).Index;
-                // Positions 0-7 are named TC1-TC8, 8-15 R1-R8, and 16 and up PRT1, PRT2. With
-                // channel 3 unselected, the third curve is named after the next selected channel.
-                if (n < 8)
-                    name = "TC" + (n + 1);
-                else if (n < 16)
-                    name = "R" + (n - 7);
-                else
-                    name = "PRT" + (n - 15);
+                // With channel 3 unselected, the third curve is named after the next selected
+                // channel.
+                string name = TestChannel.GetChannelName(n);
 
                 graph.GraphPane.AddCurve(name, lstPoints[i], listColors[i], SymbolType.None);
             }
